@@ -38,6 +38,7 @@ namespace Valralio
 
         private void button_update_Click(object sender, EventArgs e)
         {
+            if (backgroundWorker1.IsBusy) { return; }
             USB_Comms.Close_Serial_Port();
             if (USB_Comms.Update_Firmware_label_status(ref textBox_notes, ref label_status, comboBox_ports.Text))
             {

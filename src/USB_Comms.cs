@@ -364,7 +364,7 @@ namespace Valralio
                 string bin_folder = Application.StartupPath;
                 bin_folder += @"\FIRMWARE";
                 fd.InitialDirectory = bin_folder;
-                fd.ShowDialog();
+                if (fd.ShowDialog() != DialogResult.OK) { device_found = false; }
                 filePath = fd.FileName.ToString();
 
                 if (System.IO.File.Exists(filePath))
@@ -468,6 +468,7 @@ namespace Valralio
                 {
                     if ((!sp.IsOpen)) { sp.Open(); }
                     datareceived1 = sp.ReadExisting();
+                    sp.ReadTimeout = 10000;
                     sp.Write(erase_char);
                     if (sp.ReadChar() == 'E')
                     { device_erased = true; }
@@ -570,8 +571,8 @@ namespace Valralio
                             int mycount = 0;
                             comport2.Write(line + "\r");
                             read_buffer_counter++;
-                            while (comport2.BytesToRead < read_buffer_counter)
-                            { }
+                            while ((comport2.BytesToRead < read_buffer_counter) && (mycount < 40))
+                            { wait_ms(1); mycount++; }
                             if (read_buffer_counter >= 5000)
                             {
                                 read_buffer += comport2.ReadExisting();
@@ -608,7 +609,7 @@ namespace Valralio
                         }
                         comport2.Dispose();
                     }
-                    if (LinesOk == FileLines)
+                    if ((LinesOk == FileLines) && (fail_flag == 0))
                     {
                         programming_log += "Programmed " + LinesOk.ToString() + "lines succesfully.\r\n";
                         MessageBox.Show("Remove USB cable and restart device", " Device Programmed successfully! ", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -28,6 +28,7 @@ namespace Valralio.Tests
         public void Dispose()
         {
             answering = false;
+            USB_Comms.boot_slow_mode = true;
             USB_Comms.Close_Serial_Port();
             form.Close();
         }
@@ -95,17 +96,26 @@ namespace Valralio.Tests
             Assert.False(USB_Comms.sp.IsOpen);
         }
 
-        [Fact]
-        public void UpdateFirmwareErasesAndProgramsEveryLine()
+        // Writes the firmware file and its release notes into a new folder and points the file dialog at it.
+        string WriteFirmware(params string[] hex)
         {
             string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
             Directory.CreateDirectory(folder);
             dialogAnswer = Path.Combine(folder, "firmware.hex");
-            string[] hex = { ":0400000001020304F2", ":04000400A0B0C0D018", ":00000001FF" };
             File.WriteAllLines(dialogAnswer, hex);
             File.WriteAllText(Path.Combine(folder, "firmware.txt"), "Release 1: faster start.");
             Find<ComboBox>("comboBox_ports").SelectedItem = DevicePort;
+            return folder;
+        }
 
+        [Fact]
+        public void UpdateFirmwareErasesAndProgramsEveryLine()
+        {
+            string[] hex = { ":0400000001020304F2", ":04000400A0B0C0D018", ":00000001FF" };
+            string folder = WriteFirmware(hex);
+
+            Find<Button>("button_update").PerformClick();
+            // Pressed again while the update runs: nothing starts and the port is left alone.
             Find<Button>("button_update").PerformClick();
             Assert.Equal("Release 1: faster start.", Find<TextBox>("textBox_notes").Text);
             PumpUntil(() => Find<TextBox>("textBox_log").Text.Contains("Programmed"));
@@ -114,6 +124,7 @@ namespace Valralio.Tests
             Assert.Equal(hex.Length, USB_Comms.LinesOk);
             Assert.Contains("Device erased.", USB_Comms.programming_log);
             Assert.Contains("Programmed 3lines succesfully.", USB_Comms.programming_log);
+            Assert.Single(USB_Comms.programming_log.Split('\n'), line => line.StartsWith("Requesting ID"));
             lock (messages) Assert.Contains(" Device Programmed successfully! ", messages);
             Directory.Delete(folder, true);
         }
@@ -127,6 +138,26 @@ namespace Valralio.Tests
             Find<Button>("button_update").PerformClick();
             Assert.Equal("Update cancelled.", Find<Label>("label_status").Text);
             Assert.DoesNotContain("Sending device erase command", USB_Comms.programming_log);
+
+            TextBox notes = new TextBox();
+            ToolStripProgressBar bar = new ToolStripProgressBar();
+            Assert.False(USB_Comms.Update_Firmware_progressbar_status(ref notes, ref bar, DevicePort));
+        }
+
+        [Fact]
+        public void UpdateFirmwareFailsWhenLinesGetNoReply()
+        {
+            // The device takes no line after the end-of-file record, so the last line gets no reply.
+            string folder = WriteFirmware(":00000001FF", ":0400000001020304F2");
+            foreach (bool slowMode in new[] { true, false })
+            {
+                USB_Comms.boot_slow_mode = slowMode;
+                USB_Comms.programming_log = "";
+                Find<Button>("button_update").PerformClick();
+                PumpUntil(() => Find<TextBox>("textBox_log").Text.Contains("Programming failure on line:2 of 2."));
+            }
+            lock (messages) Assert.Equal(new[] { " Device NOT programmed! ", " Device NOT programmed! " }, messages);
+            Directory.Delete(folder, true);
         }
 
         [Fact]
