@@ -365,15 +365,15 @@ namespace Valralio
                 bin_folder += @"\FIRMWARE";
                 fd.InitialDirectory = bin_folder;
                 if (fd.ShowDialog() != DialogResult.OK) { device_found = false; }
-                filePath = fd.FileName.ToString();
+                filePath = fd.FileName;
 
                 if (System.IO.File.Exists(filePath))
                 {
-                    FileLines = CountLinesInFile(fd.FileName.ToString()); ;
+                    FileLines = CountLinesInFile(fd.FileName);
                     mybar.Maximum = System.Convert.ToInt32(FileLines);
                     mybar.Step = 1;
                     mybar.Value = 0;
-                    firmware_release_notes_filename = fd.FileName.ToString();
+                    firmware_release_notes_filename = fd.FileName;
                     firmware_release_notes_filename = firmware_release_notes_filename.Remove(firmware_release_notes_filename.Length - 3);
                     firmware_release_notes_filename += @"txt";
                     //Open firmware release notes
@@ -411,7 +411,7 @@ namespace Valralio
 
                 if (fd.ShowDialog() == DialogResult.OK)
                 {
-                    filePath = fd.FileName.ToString();
+                    filePath = fd.FileName;
                 }
                 else
                 {
@@ -423,10 +423,10 @@ namespace Valralio
 
                 if (System.IO.File.Exists(filePath))
                 {
-                    FileLines = CountLinesInFile(fd.FileName.ToString()); ;
+                    FileLines = CountLinesInFile(fd.FileName);
 
                     mylabel.Text = "File loaded.";
-                    firmware_release_notes_filename = fd.FileName.ToString();
+                    firmware_release_notes_filename = fd.FileName;
                     firmware_release_notes_filename = firmware_release_notes_filename.Remove(firmware_release_notes_filename.Length - 3);
                     firmware_release_notes_filename += @"txt";
                     Open_Release_Notes(ref mytext);
@@ -524,8 +524,7 @@ namespace Valralio
                     comport2.Write("P");
                     LinesOk = 0;
                     wait_ms(2);
-                    StreamReader reader = null;
-                    reader = new StreamReader(filePath);
+                    StreamReader reader = new StreamReader(filePath);
                     List<string> wrote_lines = new List<string>();
                     for (int i = 0; i < FileLines; i++)
                     {
@@ -659,7 +658,7 @@ namespace Valralio
             byte[] tx_buf = new byte[40];
             int n = 0;
 
-            tx_buf[n] = (byte)2;
+            tx_buf[n] = 2;
             n++;
 
             for (int i = 0; i < bytes_count; i++)
@@ -676,7 +675,7 @@ namespace Valralio
                 }
             }
 
-            tx_buf[n] = (byte)3;
+            tx_buf[n] = 3;
             n++;
 
             for (int i = 0; i < n; i++)
