@@ -18,9 +18,9 @@ namespace Valralio
         private static string datareceived1;
 
         private static byte[] ser_command_buffer = new byte[16];
-        private static byte[] ser_buffer1 = new byte[6000];
-        private static byte[] ser_buffer2 = new byte[6000];
-        private static int ser_buffer1_count = 0;
+        private static byte[] ser_rx_buffer = new byte[6000];
+        private static byte[] ser_tx_buffer = new byte[6000];
+        private static int ser_rx_buffer_count = 0;
         private static bool ser_packet_start = false;
         private static bool ser_packet_end = false;
         private static byte bootloader_version = 0;
@@ -89,12 +89,12 @@ namespace Valralio
 
                         if (!sp.IsOpen) { sp.Open(); }
                         sp.ReadExisting();
-                        ser_buffer1[0] = 0x00;
-                        ser_buffer1[1] = 0x00;
+                        ser_rx_buffer[0] = 0x00;
+                        ser_rx_buffer[1] = 0x00;
 
                         programming_log += "Requesting response from port:" + port + "\r\n";
-                        ser_buffer2[0] = port_test_byte;
-                        Encode_and_Send_Serial_Command(ser_buffer2, 1);
+                        ser_tx_buffer[0] = port_test_byte;
+                        Encode_and_Send_Serial_Command(ser_tx_buffer, 1);
                         if (sp.BytesToRead < expected_string.Length)
                         { wait_ms(50); }
                         if (sp.BytesToRead < expected_string.Length)
@@ -103,7 +103,7 @@ namespace Valralio
                         { wait_ms(200); }
                         if (sp.BytesToRead > 0)
                         {
-                            ser_buffer1_count = 0;
+                            ser_rx_buffer_count = 0;
                             string readstring = sp.ReadExisting();
                             if (expected_string.Length == 0)
                             {
@@ -249,19 +249,19 @@ namespace Valralio
 
                             if (!sp.IsOpen) { sp.Open(); }
                             sp.ReadExisting();
-                            ser_buffer1[0] = 0x00;
-                            ser_buffer1[1] = 0x00;
+                            ser_rx_buffer[0] = 0x00;
+                            ser_rx_buffer[1] = 0x00;
 
                             programming_log += "Requesting ID from port:" + port + "\r\n";
-                            ser_buffer2[0] = boot_port_test_byte;
-                            sp.Write(ser_buffer2, 0, 1);
+                            ser_tx_buffer[0] = boot_port_test_byte;
+                            sp.Write(ser_tx_buffer, 0, 1);
                             if (sp.BytesToRead < 1) { wait_ms(50); }
                             if (sp.BytesToRead < 1) { wait_ms(100); }
                             if (sp.BytesToRead < 1) { wait_ms(200); }
                             wait_ms(200);
                             if (sp.BytesToRead > 0)
                             {
-                                ser_buffer1_count = 0;
+                                ser_rx_buffer_count = 0;
                                 string readstring = sp.ReadExisting();
                                 if (readstring.Equals(expected_string, StringComparison.InvariantCultureIgnoreCase))
                                 {
