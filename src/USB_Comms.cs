@@ -15,7 +15,7 @@ namespace Valralio
         public static string usb_com_port;
         private static string boot_port;
         private static string readdata;
-        private static string datareceived1;
+        private static string datareceived;
 
         private static byte[] ser_command_buffer = new byte[16];
         private static byte[] ser_rx_buffer = new byte[6000];
@@ -467,7 +467,7 @@ namespace Valralio
                 try
                 {
                     if ((!sp.IsOpen)) { sp.Open(); }
-                    datareceived1 = sp.ReadExisting();
+                    datareceived = sp.ReadExisting();
                     sp.ReadTimeout = 10000;
                     sp.Write(erase_char);
                     if (sp.ReadChar() == 'E')
@@ -503,25 +503,25 @@ namespace Valralio
             LinesOk = 0;
             if (device_erased)
             {
-                SerialPort comport2 = new SerialPort(usb_com_port, boot_baudrate);
-                comport2.ReceivedBytesThreshold = 50;
-                comport2.ReadBufferSize = 6000;
-                comport2.DtrEnable = true;
+                SerialPort programming_port = new SerialPort(usb_com_port, boot_baudrate);
+                programming_port.ReceivedBytesThreshold = 50;
+                programming_port.ReadBufferSize = 6000;
+                programming_port.DtrEnable = true;
                 if (boot_slow_mode)
                 {
-                    comport2.ReadTimeout = 100;
+                    programming_port.ReadTimeout = 100;
                 }
                 else
                 {
-                    comport2.ReadTimeout = 2000;
+                    programming_port.ReadTimeout = 2000;
                 }
                 try
                 {
 
-                    if ((!comport2.IsOpen)) { comport2.Open(); }
-                    datareceived1 = comport2.ReadExisting();
-                    datareceived1 = "";
-                    comport2.Write("P");
+                    if ((!programming_port.IsOpen)) { programming_port.Open(); }
+                    datareceived = programming_port.ReadExisting();
+                    datareceived = "";
+                    programming_port.Write("P");
                     LinesOk = 0;
                     wait_ms(2);
                     StreamReader reader = new StreamReader(filePath);
@@ -540,23 +540,23 @@ namespace Valralio
                         string read_buffer = "";
                         foreach (String line in wrote_lines)
                         {
-                            comport2.Write(line + "\r");
+                            programming_port.Write(line + "\r");
                             wait_ms((uint)boot_fast_delay_ms);
                             LinesOk += 1;
                             read_buffer_counter++;
                             myworker.ReportProgress((int)(100 * LinesOk / FileLines));
-                            if ((LinesOk == 100) && (comport2.BytesToRead < 50))
+                            if ((LinesOk == 100) && (programming_port.BytesToRead < 50))
                             { fail_flag = 5; break; }
                             if (read_buffer_counter >= 5000)
                             {
-                                read_buffer += comport2.ReadExisting();
+                                read_buffer += programming_port.ReadExisting();
                                 read_buffer_counter = 0;
                             }
                         }
                         wait_ms(100);
-                        read_buffer += comport2.ReadExisting();
+                        read_buffer += programming_port.ReadExisting();
                         wait_ms(100);
-                        read_buffer += comport2.ReadExisting();
+                        read_buffer += programming_port.ReadExisting();
                         if ((read_buffer.Length != FileLines) && (read_buffer.Length != FileLines + 6))
                         { fail_flag = 1; }
                     }
@@ -564,17 +564,17 @@ namespace Valralio
                     {
                         int read_buffer_counter = 0;
                         string read_buffer = "";
-                        comport2.ReadExisting();
+                        programming_port.ReadExisting();
                         foreach (String line in wrote_lines)
                         {
                             int mycount = 0;
-                            comport2.Write(line + "\r");
+                            programming_port.Write(line + "\r");
                             read_buffer_counter++;
-                            while ((comport2.BytesToRead < read_buffer_counter) && (mycount < 40))
+                            while ((programming_port.BytesToRead < read_buffer_counter) && (mycount < 40))
                             { wait_ms(1); mycount++; }
                             if (read_buffer_counter >= 5000)
                             {
-                                read_buffer += comport2.ReadExisting();
+                                read_buffer += programming_port.ReadExisting();
                                 read_buffer_counter = 0;
                             }
                             if (mycount >= 40)
@@ -584,7 +584,7 @@ namespace Valralio
                             }
                             if (fail_flag > 4)
                             { break; }
-                            datareceived1 = "";
+                            datareceived = "";
                             LinesOk += 1;
                             myworker.ReportProgress((int)(100 * LinesOk / FileLines));
                         }
@@ -599,14 +599,14 @@ namespace Valralio
                 }
                 finally
                 {
-                    if (comport2 != null)
+                    if (programming_port != null)
                     {
-                        if (comport2.IsOpen)
+                        if (programming_port.IsOpen)
                         {
-                            comport2.DtrEnable = true;
-                            comport2.Close();
+                            programming_port.DtrEnable = true;
+                            programming_port.Close();
                         }
-                        comport2.Dispose();
+                        programming_port.Dispose();
                     }
                     if ((LinesOk == FileLines) && (fail_flag == 0))
                     {
